@@ -20,7 +20,7 @@ internal sealed class SharedSlot
     private long time;
 
     /// <summary>This computer's clipboard.</summary>
-    public (string Text, long Time) Value
+    public (string Text, long Stamp) Value
     {
         get { using (gate.EnterScope()) { return (text, time); } }
     }

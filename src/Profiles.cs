@@ -13,8 +13,9 @@ namespace SwitchDesk;
 /// </summary>
 internal static class Profiles
 {
-	public const string Server = "https://profiles.example/";
-	public const string RawBase = Server + "profiles/";
+	public static readonly string Server = Environment.GetEnvironmentVariable("SWITCHDESK_SERVER") is { Length: > 0 } server
+		? server.TrimEnd('/') + "/" : "https://profiles.example/";
+	public static readonly string RawBase = Server + "profiles/";
 
 	public static string UserFolder { get; } = Path.Combine(Config.Folder, "profiles");
 

@@ -8,7 +8,7 @@ internal static class Switcher
 	const int ConfirmDelay = 500;
 
 	/// <returns>one line per device, and whether it failed.</returns>
-	public static List<(string Text, bool Failed)> Switch(Target target, Config config, string from)
+	public static List<(string Text, bool IsError)> Switch(Target target, Config config, string from)
 	{
 		// Switches are serialized: a second click waits here rather than interleaving
 		// requests to the same devices.
@@ -46,7 +46,7 @@ internal static class Switcher
 					var current = supportsHostSwitching ? device.GetChannelOrNull() : null;
 					var skip = !supportsHostSwitching ? (device.AnsweredLookup ? "does not support host switching" : "did not answer")
 						: current?.Current == channel ? "already there, on channel " + channel
-						: current != null && !(channel >= 1 && channel <= current.Value.ChannelCount) ? "has no channel " + channel : null;
+						: current != null && !(channel >= 1 && channel <= current.Value.Count) ? "has no channel " + channel : null;
 					if (skip == null)
 					{
 						try { device.SetChannel(channel); moved.Add((device, channel, current?.Current)); continue; }
