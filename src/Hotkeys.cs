@@ -3,14 +3,18 @@ using System.Runtime.InteropServices;
 namespace SwitchDesk;
 
 /// <summary>A hidden window that owns the program's global shortcuts and hears WM_HOTKEY for them.</summary>
-internal sealed class HotkeyWindow : NativeWindow, IDisposable
+internal sealed class HotkeyWindow : Control
 {
 	private const int WmHotkey = 0x0312;
 	private const int ProbeId = 0xBFFF;
 	private const uint NoRepeat = 0x4000;
 	private readonly Dictionary<int, Keys> registered = new();
 
-	public HotkeyWindow() => CreateHandle(new CreateParams());
+	public HotkeyWindow()
+	{
+		Visible = false;
+		CreateHandle();
+	}
 
 	public event Action<int>? Pressed;
 
@@ -42,10 +46,10 @@ internal sealed class HotkeyWindow : NativeWindow, IDisposable
 		base.WndProc(ref m);
 	}
 
-	public void Dispose()
+	protected override void Dispose(bool disposing)
 	{
-		UnregisterAll();
-		DestroyHandle();
+		if (IsHandleCreated) UnregisterAll();
+		base.Dispose(disposing);
 	}
 
 	private static uint Modifiers(Keys keys) =>

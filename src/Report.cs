@@ -1,5 +1,6 @@
 using System.Net.Http;
-using System.Net.Http.Json;
+using System.Text;
+using System.Text.Json;
 
 namespace SwitchDesk;
 
@@ -15,8 +16,9 @@ internal static class Report
 		{
 			using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
 			http.DefaultRequestHeaders.UserAgent.ParseAdd("SwitchDesk/" + App.Version);
-			using var response = await http.PostAsJsonAsync(Profiles.Server + "report",
-				new { version = App.Version, detect, contributor, notes }, Profiles.Json);
+			// Sent with its length rather than chunked, which not every server takes.
+			var body = JsonSerializer.Serialize(new { version = App.Version, detect, contributor, notes }, Profiles.Json);
+			using var response = await http.PostAsync(Profiles.Server + "report", new StringContent(body, Encoding.UTF8, "application/json"));
 			var answer = (await response.Content.ReadAsStringAsync()).Trim();
 			return response.IsSuccessStatusCode
 				? new Result(true, answer.Length > 0 ? answer : "Report sent.")

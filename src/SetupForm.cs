@@ -263,6 +263,13 @@ internal sealed class SetupForm : Form
     internal void ShowPage(int index)
     {
         page = index;
+        // Shown before it is rebuilt: Mono's ListBox, given a selection while hidden, scrolls
+        // past its last item and then fails to paint.
+        for (int i = 0; i < pages.Count; i++)
+        {
+            pages[i].Visible = i == page;
+        }
+
         // Each page is rebuilt every time it is shown, because the pages before it may have
         // changed the draft.
         if (page == DevicesPage)
@@ -285,11 +292,6 @@ internal sealed class SetupForm : Form
         {
             SuggestShortcuts();
             shortcuts.Rebuild();
-        }
-
-        for (int i = 0; i < pages.Count; i++)
-        {
-            pages[i].Visible = i == page;
         }
 
         back.Visible = page > Welcome;

@@ -128,9 +128,8 @@ internal static class Ui
 	/// <summary>Removes and disposes every child.</summary>
 	public static void Clear(Control control)
 	{
-		var children = control.Controls.Cast<Control>().ToList();
-		control.Controls.Clear();
-		foreach (var child in children) child.Dispose();
+		// Disposing a child takes it out of its parent too.
+		foreach (var child in control.Controls.Cast<Control>().ToList()) child.Dispose();
 	}
 
 	/// <summary>Rebuilds a panel's contents without it jumping back to the top.</summary>

@@ -403,6 +403,17 @@ uint32_t BCryptGenerateSymmetricKey(HANDLE algorithm, HANDLE *key, void *object,
     return STATUS_SUCCESS;
 }
 
+/* The only blob is BCRYPT_KEY_DATA_BLOB: magic, version and length, then the key. */
+uint32_t BCryptImportKey(HANDLE algorithm, HANDLE import_key, const WCHAR *blob_type, HANDLE *key, void *object,
+                         uint32_t object_size, const unsigned char *blob, uint32_t blob_size, uint32_t flags)
+{
+    uint32_t header[3];
+    if (blob_size < sizeof header) return STATUS_INVALID_PARAMETER;
+    memcpy(header, blob, sizeof header);
+    if (header[0] != 0x4d42444b || header[2] != blob_size - sizeof header) return STATUS_INVALID_PARAMETER;
+    return BCryptGenerateSymmetricKey(algorithm, key, object, object_size, blob + sizeof header, header[2], flags);
+}
+
 uint32_t BCryptDestroyKey(HANDLE key) { free(key); return STATUS_SUCCESS; }
 
 static uint32_t gcm(int encrypt, struct bcrypt_key *key, const unsigned char *input, int length,
