@@ -14,7 +14,7 @@ internal sealed class SettingsForm : Form
 	private readonly DeskDraft draft;
 	private readonly HotkeyCheck check;
 	private readonly ComputerGrid grid;
-	private readonly FlowLayoutPanel devices = new() { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true };
+	private readonly TableLayoutPanel devices = new() { ColumnCount = 4, AutoSize = true };
 	private readonly ListBox nav = new() { Dock = DockStyle.Fill, BorderStyle = BorderStyle.None, IntegralHeight = false, AccessibleName = "Sections" };
 	private readonly Panel content = new() { Dock = DockStyle.Fill };
 	private readonly List<Control> pages = [];
@@ -39,7 +39,7 @@ internal sealed class SettingsForm : Form
 		Icon = AppIcon.Window;
 		Theme.Style(this);
 		StartPosition = FormStartPosition.CenterScreen;
-		ClientSize = new Size(Ui.S(this, 860), Ui.S(this, 560));
+		ClientSize = new Size(Ui.S(this, 1000), Ui.S(this, 600));
 		MinimumSize = new Size(Ui.S(this, 640), Ui.S(this, 420));
 		problems = Ui.Text("", Ui.S(this, 560));
 		problems.ForeColor = Theme.Warn;
@@ -142,19 +142,22 @@ internal sealed class SettingsForm : Form
 		Ui.Clear(devices);
 		foreach (var device in draft.Devices)
 		{
-			var row = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0, 2, 0, 2) };
 			var name = Ui.Text(device.Name, Ui.S(this, 220), bold: true);
 			name.Anchor = AnchorStyles.Left;
 			name.MinimumSize = new Size(Ui.S(this, 220), 0);
-			row.Controls.Add(Ui.Glyph(draft.TypeOf(device)));
-			row.Controls.Add(name);
-			if (device.IsMonitor) row.Controls.Add(ProfileChoice(device));
 			var remove = Ui.Bin("Remove " + device.Name, tip);
 			remove.Click += (_, _) => { draft.Devices.Remove(device); RebuildDesk(); };
-			row.Controls.Add(remove);
-			devices.Controls.Add(row);
+			devices.Controls.Add(Ui.Glyph(draft.TypeOf(device)));
+			devices.Controls.Add(name);
+			devices.Controls.Add(device.IsMonitor ? ProfileChoice(device) : new Label { Size = Size.Empty });
+			devices.Controls.Add(remove);
 		}
-		if (draft.Devices.Count == 0) devices.Controls.Add(Ui.Text("No devices yet. Add the monitors, keyboards and mice on this desk.", Ui.S(this, 520)));
+		if (draft.Devices.Count == 0)
+		{
+			var none = Ui.Text("No devices yet. Add the monitors, keyboards and mice on this desk.", Ui.S(this, 520));
+			devices.Controls.Add(none);
+			devices.SetColumnSpan(none, 4);
+		}
 		grid.Rebuild();
 	}
 

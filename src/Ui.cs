@@ -54,6 +54,8 @@ internal static class Theme
 internal static class Ui
 {
 	private const string IconFont = "Segoe MDL2 Assets";
+	// Windows' icon font; elsewhere (Mono) the icons fall back to plain symbols of the default font.
+	private static readonly bool HasIconFont = FontFamily.Families.Any(f => f.Name == IconFont);
 	private static readonly Lazy<float> Scale = new(() =>
 	{
 		using var screen = Graphics.FromHwnd(IntPtr.Zero);
@@ -148,8 +150,8 @@ internal static class Ui
 	/// <summary>A small remove button with a bin on it.</summary>
 	public static Button Bin(string text, ToolTip tip)
 	{
-		var button = Button("\uE74D");
-		button.Font = new Font(IconFont, 10f);
+		var button = Button(HasIconFont ? "\uE74D" : "\u2715");
+		if (HasIconFont) button.Font = new Font(IconFont, 10f);
 		button.AccessibleName = text;
 		button.Padding = new Padding(2);
 		tip.SetToolTip(button, text);
@@ -161,13 +163,13 @@ internal static class Ui
 	{
 		var label = Text(type switch
 		{
-			"monitor" => "\uE7F4",
-			"keyboard" => "\uE92E",
-			"mouse" or "trackball" or "trackpad" => "\uE962",
-			"receiver" => "\uE88E",
-			_ => "\uE772",
+			"monitor" => HasIconFont ? "\uE7F4" : "\u25AD",
+			"keyboard" => HasIconFont ? "\uE92E" : "\u2328",
+			"mouse" or "trackball" or "trackpad" => HasIconFont ? "\uE962" : "\u25C9",
+			"receiver" => HasIconFont ? "\uE88E" : "\u25A3",
+			_ => HasIconFont ? "\uE772" : "\u25C7",
 		});
-		label.Font = new Font(IconFont, 14f);
+		label.Font = new Font(HasIconFont ? IconFont : label.Font.FontFamily.Name, 14f);
 		label.ForeColor = Theme.Accent;
 		label.Anchor = AnchorStyles.Left;
 		label.AccessibleName = type;
