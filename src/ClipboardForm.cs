@@ -16,10 +16,10 @@ internal sealed class ClipboardForm : Form
 		Icon = AppIcon.Window;
 		Theme.Style(this);
 		StartPosition = FormStartPosition.CenterScreen;
-		ClientSize = new Size(Ui.S(this, 520), Ui.S(this, 340));
+		ClientSize = new Size(Ui.S(this, 640), Ui.S(this, 360));
 		Padding = new Padding(12);
 
-		status = Ui.Text("", Ui.S(this, 340), subtitle: true);
+		status = Ui.Text("", Ui.S(this, 400), subtitle: true);
 		status.Anchor = AnchorStyles.Left;
 		var send = Ui.Primary("Send Windows Clipboard to Shared");
 		send.Click += (_, _) => share();
@@ -52,10 +52,14 @@ internal sealed class ClipboardForm : Form
 	private void Show((string Text, long Stamp) value)
 	{
 		text.Text = value.Text.Replace("\r\n", "\n").Replace("\n", "\r\n");
-		var other = !peer.Configured ? "the other computer is not set up"
-			: peer.Reachable == false ? "the other computer is unreachable" : "the other computer is reachable";
+		var other = !peer.Configured ? "other computer not set up" : peer.Reachable switch
+		{
+			true => "other computer connected",
+			false => "other computer unreachable",
+			null => "other computer not asked yet",
+		};
 		status.Text = (value.Stamp == 0 ? "Empty"
 			: $"{value.Text.Length:N0} character{(value.Text.Length == 1 ? "" : "s")}, copied {DateTimeOffset.FromUnixTimeMilliseconds(value.Stamp).LocalDateTime:g}")
-			+ "; " + other + ".";
+			+ " · " + other;
 	}
 }

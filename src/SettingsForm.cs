@@ -179,7 +179,8 @@ internal sealed class SettingsForm : Form
 		var table = new TableLayoutPanel { AutoSize = true, ColumnCount = 3, Margin = new Padding(0, 12, 0, 0) };
 		foreach (var (name, keys) in new[] { ("Copy to shared clipboard", config.CopyHotkey), ("Paste shared clipboard", config.PasteHotkey), ("Send Windows clipboard to shared", config.ShareHotkey) })
 		{
-			var label = Ui.Text(name, Ui.S(this, 240));
+			var label = Ui.Text(name, Ui.S(this, 260));
+			label.MinimumSize = new Size(Ui.S(this, 260), 0);
 			label.Anchor = AnchorStyles.Left;
 			var box = new HotkeyBox { PlaceholderText = "Press keys", AccessibleName = name };
 			box.Set(Hotkey.Parse(keys));
@@ -245,7 +246,7 @@ internal sealed class SettingsForm : Form
 
 	private Control GeneralPage()
 	{
-		var page = Page("General", "How SwitchDesk looks, and where it gets its hardware profiles.");
+		var page = Page("General", "How SwitchDesk looks, and whether it fetches new hardware profiles by itself, once a week.");
 		theme.Items.AddRange(["Light", "Dark"]);
 		theme.SelectedIndex = string.Equals(config.Theme, "dark", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
 		theme.Margin = new Padding(0, 12, 0, 8);

@@ -40,7 +40,8 @@ internal static class Theme
 
 	private static void Follow(Control control)
 	{
-		if (control is TextBoxBase or ComboBox or ListBox)
+		// A shortcut box colours its own text, muted while it shows its placeholder.
+		if (control is TextBoxBase or ComboBox or ListBox && control is not HotkeyBox)
 		{
 			control.BackColor = Card;
 			control.ForeColor = Text;
