@@ -21,7 +21,7 @@ internal sealed class TestDesk
 
 	public TestDesk(string lines = Standard)
 	{
-		File = Path.Combine(Path.GetTempPath(), "desk-" + Guid.NewGuid().ToString("N"));
+		File = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "desk-" + Guid.NewGuid().ToString("N"));
 		System.IO.File.WriteAllText(File, lines.Replace("\r", "") + "\n");
 		Environment.SetEnvironmentVariable("SWITCHDESK_DESK", File);
 		typeof(DeviceList).GetField("<Local>k__BackingField", BindingFlags.NonPublic | BindingFlags.Static)!
