@@ -101,6 +101,15 @@ public sealed class UiTests
 			items.Single(i => i.Text == "Send Windows Clipboard to Shared").PerformClick();
 			Pump(() => items.Any(i => i.Text == "Shared clipboard: 16 characters"));
 			Assert.Contains(items, i => i.Text == "Shared clipboard: 16 characters");
+			items.Single(i => i.Text == "Show Shared Clipboard…").PerformClick();
+			var window = Application.OpenForms.OfType<ClipboardForm>().Single();
+			Assert.Contains(All(window).OfType<TextBox>(), t => t.Text == "from another app");
+			window.Close();
+
+			var startup = items.Single(i => i.Text == "Start with Windows");
+			var was = Startup.Enabled;
+			startup.PerformClick();
+			Assert.Equal((!was, !was), (Startup.Enabled, startup.Checked));
 		}
 		finally { tray.ExitThread(); }
 	}
