@@ -10,10 +10,8 @@ internal sealed class DeskDraft
 
 	public DeskDraft(Config config)
 	{
-		Devices = config.Devices.Select(d => new DeskDevice
-			{ Id = d.Id, Name = d.Name, Match = d.Match, Profile = d.Profile, IsMonitor = d.IsMonitor }).ToList();
-		Targets = config.Targets.Select(t => new Target
-			{ Name = t.Name, Hotkey = t.Hotkey, Positions = new Dictionary<string, int>(t.Positions) }).ToList();
+		Devices = Copy(config.Devices);
+		Targets = Copy(config.Targets);
 	}
 
 	public List<DeskDevice> Devices { get; }
@@ -103,9 +101,16 @@ internal sealed class DeskDraft
 		foreach (var target in Targets)
 			foreach (var gone in target.Positions.Keys.Where(id => !ids.Contains(id)).ToList())
 				target.Positions.Remove(gone);
-		config.Devices = Devices.ToList();
-		config.Targets = Targets.ToList();
+		// Copies again, so that edits after Apply stay in the draft until the next Apply.
+		config.Devices = Copy(Devices);
+		config.Targets = Copy(Targets);
 	}
+
+	private static List<DeskDevice> Copy(List<DeskDevice> devices) => devices.Select(d => new DeskDevice
+		{ Id = d.Id, Name = d.Name, Match = d.Match, Profile = d.Profile, IsMonitor = d.IsMonitor }).ToList();
+
+	private static List<Target> Copy(List<Target> targets) => targets.Select(t => new Target
+		{ Name = t.Name, Hotkey = t.Hotkey, Positions = new Dictionary<string, int>(t.Positions) }).ToList();
 
 	private string Label(DeskDevice device, int value) =>
 		ChoicesFor(device).FirstOrDefault(c => c.Value == value).Label ?? (device.IsMonitor ? $"Input {value}" : $"Channel {value}");

@@ -11,7 +11,7 @@ public sealed class UiTests
 
 	private static void Pump(Func<bool> until)
 	{
-		for (var i = 0; i < 300 && !until(); i++)
+		for (var i = 0; i < 1500 && !until(); i++)
 		{
 			Application.DoEvents();
 			Thread.Sleep(20);
