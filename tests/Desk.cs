@@ -51,6 +51,35 @@ internal sealed class TestDesk
 		],
 	};
 
+	/// <summary>
+	/// Runs a test's windows on one thread for the whole run, as the program does: Mono's Windows
+	/// Forms posts every await's continuation to the thread that first made a control.
+	/// </summary>
+	public static void OnUiThread(Action test)
+	{
+		Exception? failure = null;
+		using var done = new ManualResetEventSlim();
+		UiWork.Add(() =>
+		{
+			try { test(); }
+			catch (Exception e) { failure = e; }
+			finally { done.Set(); }
+		});
+		done.Wait();
+		if (failure != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
+	}
+
+	private static readonly System.Collections.Concurrent.BlockingCollection<Action> UiWork = StartUiThread();
+
+	private static System.Collections.Concurrent.BlockingCollection<Action> StartUiThread()
+	{
+		var work = new System.Collections.Concurrent.BlockingCollection<Action>();
+		var thread = new Thread(() => { foreach (var next in work.GetConsumingEnumerable()) next(); }) { IsBackground = true };
+		thread.SetApartmentState(ApartmentState.STA);
+		thread.Start();
+		return work;
+	}
+
 	/// <summary>Runs the program's own Main with arguments, as the command line does.</summary>
 	public static (int Code, string Out, string Error) Run(params string[] args)
 	{

@@ -19,24 +19,27 @@ public sealed class RuleTests
 	[Fact]
 	public void ShortcutRule()
 	{
-		using var mine = new HotkeyWindow();
-		using var other = new HotkeyWindow();
-		var used = new List<Keys>();
-		var check = new HotkeyCheck(mine, () => used);
-		Assert.Null(check.Problem(Keys.None));
-		Assert.Equal("needs two of Ctrl, Alt, Shift plus one more key", check.Problem(Keys.Control | Keys.D1));
-		Assert.Equal("needs two of Ctrl, Alt, Shift plus one more key", check.Problem(Keys.Control | Keys.Alt | Keys.ShiftKey));
-		var keys = Keys.Control | Keys.Alt | Keys.D7;
-		used.AddRange([keys, keys]);
-		Assert.Equal("used twice", check.Problem(keys));
-		used.RemoveAt(0);
-		Assert.Null(check.Problem(keys));
-		Assert.True(other.Register(1, keys));
-		Assert.Equal("taken by another app", check.Problem(keys));
-		other.UnregisterAll();
-		// The program's own shortcut is not taken from itself.
-		Assert.True(mine.Register(1, keys));
-		Assert.Null(check.Problem(keys));
+		TestDesk.OnUiThread(() =>
+		{
+			using var mine = new HotkeyWindow();
+			using var other = new HotkeyWindow();
+			var used = new List<Keys>();
+			var check = new HotkeyCheck(mine, () => used);
+			Assert.Null(check.Problem(Keys.None));
+			Assert.Equal("needs two of Ctrl, Alt, Shift plus one more key", check.Problem(Keys.Control | Keys.D1));
+			Assert.Equal("needs two of Ctrl, Alt, Shift plus one more key", check.Problem(Keys.Control | Keys.Alt | Keys.ShiftKey));
+			var keys = Keys.Control | Keys.Alt | Keys.D7;
+			used.AddRange([keys, keys]);
+			Assert.Equal("used twice", check.Problem(keys));
+			used.RemoveAt(0);
+			Assert.Null(check.Problem(keys));
+			Assert.True(other.Register(1, keys));
+			Assert.Equal("taken by another app", check.Problem(keys));
+			other.UnregisterAll();
+			// The program's own shortcut is not taken from itself.
+			Assert.True(mine.Register(1, keys));
+			Assert.Null(check.Problem(keys));
+		});
 	}
 
 	[Fact]

@@ -21,96 +21,112 @@ public sealed class UiTests
 	[Fact]
 	public void SetupFindsTheDeskAndWritesTheConfig()
 	{
-		new TestDesk();
-		var config = new Config();
-		using var hotkeys = new HotkeyWindow();
-		using var setup = new SetupForm(config, hotkeys);
-		setup.Show();
-		Pump(() => All(setup).OfType<Label>().Any(l => l.Text.StartsWith("Missing something")));
-		var next = Find<Button>(setup, b => b.Text == "Get started");
-		next.PerformClick();
-		// The catalog knows the Dell and both MX devices, so they start ticked.
-		Assert.Equal(3, All(setup).OfType<CheckBox>().Count(c => c.Checked && c.AccessibleName != null));
-		Find<CheckBox>(setup, c => c.AccessibleName == "Acme View 24").Checked = true;
-		next.PerformClick();
-		next.PerformClick(); // the first computer is this one, as the devices stand
-		Assert.Equal("Ctrl+Alt+1", Find<HotkeyBox>(setup, b => b.Visible).Text);
-		next.PerformClick();
-		var saved = Config.Load();
-		Assert.True(saved.SetupDone);
-		Assert.Equal(4, saved.Devices.Count);
-		var here = saved.Targets.Single();
-		Assert.Equal("Ctrl+Alt+1", here.Hotkey);
-		Assert.Equal(15, here.Positions[saved.Devices.Single(d => d.Name == "DELL U2720Q").Id]);
-		Assert.Equal(17, here.Positions[saved.Devices.Single(d => d.Name == "Acme View 24").Id]);
+		TestDesk.OnUiThread(() =>
+		{
+			new TestDesk();
+			var config = new Config();
+			using var hotkeys = new HotkeyWindow();
+			using var setup = new SetupForm(config, hotkeys);
+			setup.Show();
+			Pump(() => All(setup).OfType<Label>().Any(l => l.Text.StartsWith("Missing something")));
+			var next = Find<Button>(setup, b => b.Text == "Get started");
+			next.PerformClick();
+			// The catalog knows the Dell and both MX devices, so they start ticked.
+			Assert.Equal(3, All(setup).OfType<CheckBox>().Count(c => c.Checked && c.AccessibleName != null));
+			Find<CheckBox>(setup, c => c.AccessibleName == "Acme View 24").Checked = true;
+			next.PerformClick();
+			next.PerformClick(); // the first computer is this one, as the devices stand
+			Assert.Equal("Ctrl+Alt+1", Find<HotkeyBox>(setup, b => b.Visible).Text);
+			next.PerformClick();
+			var saved = Config.Load();
+			Assert.True(saved.SetupDone);
+			Assert.Equal(4, saved.Devices.Count);
+			var here = saved.Targets.Single();
+			Assert.Equal("Ctrl+Alt+1", here.Hotkey);
+			Assert.Equal(15, here.Positions[saved.Devices.Single(d => d.Name == "DELL U2720Q").Id]);
+			Assert.Equal(17, here.Positions[saved.Devices.Single(d => d.Name == "Acme View 24").Id]);
+		});
 	}
 
 	[Fact]
 	public void SettingsRefusesABlankNameAndSavesAChange()
 	{
-		new TestDesk();
-		var config = TestDesk.TwoComputers();
-		config.Save();
-		var applied = 0;
-		using var hotkeys = new HotkeyWindow();
-		using var settings = new SettingsForm(config, hotkeys, 0, new SettingsHost(() => ("Not set up", null), () => { }, () => { }, () => applied++));
-		settings.Show();
-		Pump(() => All(settings).OfType<TextBox>().Any(t => t.AccessibleName == "Computer name" && t.Visible));
-		var name = Find<TextBox>(settings, t => t.AccessibleName == "Computer name" && t.Text == "Laptop");
-		var apply = Find<Button>(settings, b => b.Text == "Apply");
-		name.Text = " ";
-		apply.PerformClick();
-		Assert.Contains(All(settings).OfType<Label>(), l => l.Text.Contains("A computer: give this computer a name."));
-		Assert.Equal(0, applied);
-		Assert.Equal("Laptop", Config.Load().Targets[1].Name);
+		TestDesk.OnUiThread(() =>
+		{
+			new TestDesk();
+			var config = TestDesk.TwoComputers();
+			config.Save();
+			var applied = 0;
+			using var hotkeys = new HotkeyWindow();
+			using var settings = new SettingsForm(config, hotkeys, 0, new SettingsHost(() => ("Not set up", null), () => { }, () => { }, () => applied++));
+			settings.Show();
+			Pump(() => All(settings).OfType<TextBox>().Any(t => t.AccessibleName == "Computer name" && t.Visible));
+			var name = Find<TextBox>(settings, t => t.AccessibleName == "Computer name" && t.Text == "Laptop");
+			var apply = Find<Button>(settings, b => b.Text == "Apply");
+			name.Text = " ";
+			apply.PerformClick();
+			Assert.Contains(All(settings).OfType<Label>(), l => l.Text.Contains("A computer: give this computer a name."));
+			Assert.Equal(0, applied);
+			Assert.Equal("Laptop", Config.Load().Targets[1].Name);
 
-		name.Text = "Work laptop";
-		Find<ListBox>(settings, l => l.AccessibleName == "Sections").SelectedIndex = 2;
-		Find<TextBox>(settings, t => t.AccessibleName == "Other computer").Text = "127.0.0.1";
-		Find<Button>(settings, b => b.Text == "New key").PerformClick();
-		apply.PerformClick();
-		Assert.Equal(1, applied);
-		var saved = Config.Load();
-		Assert.Equal("Work laptop", saved.Targets[1].Name);
-		Assert.Equal("127.0.0.1", saved.PeerHost);
-		Assert.NotNull(ClipWire.ParseKey(saved.Key));
+			name.Text = "Work laptop";
+			Find<ListBox>(settings, l => l.AccessibleName == "Sections").SelectedIndex = 2;
+			Find<TextBox>(settings, t => t.AccessibleName == "Other computer").Text = "127.0.0.1";
+			Find<Button>(settings, b => b.Text == "New key").PerformClick();
+			apply.PerformClick();
+			Assert.Equal(1, applied);
+			var saved = Config.Load();
+			Assert.Equal("Work laptop", saved.Targets[1].Name);
+			Assert.Equal("127.0.0.1", saved.PeerHost);
+			Assert.NotNull(ClipWire.ParseKey(saved.Key));
+		});
 	}
 
 	[Fact]
 	public void TrayMenuSwitchesAndSharesTheWindowsClipboard()
 	{
-		var desk = new TestDesk();
-		var config = TestDesk.TwoComputers();
-		config.PeerHost = "127.0.0.1";
-		config.Key = Convert.ToBase64String(new byte[32].Select((_, i) => (byte)i).ToArray());
-		config.Save();
-		var tray = new TrayContext();
-		try
+		TestDesk.OnUiThread(() =>
 		{
-			var menu = (ContextMenuStrip)typeof(TrayContext).GetField("menu", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(tray)!;
-			var items = menu.Items.OfType<ToolStripMenuItem>().ToList();
-			Assert.Equal(["Switch to Desktop", "Switch to Laptop"], items.Where(i => i.Text.StartsWith("Switch")).Select(i => i.Text));
-			Assert.Equal("Ctrl+Alt+2", items[1].ShortcutKeyDisplayString);
+			var desk = new TestDesk();
+			var config = TestDesk.TwoComputers();
+			config.PeerHost = "127.0.0.1";
+			config.Key = Convert.ToBase64String(new byte[32].Select((_, i) => (byte)i).ToArray());
+			config.Save();
+			var tray = new TrayContext();
+			try
+			{
+				var menu = (ContextMenuStrip)typeof(TrayContext).GetField("menu", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(tray)!;
+				var items = menu.Items.OfType<ToolStripMenuItem>().ToList();
+				Assert.Equal(["Switch to Desktop", "Switch to Laptop"], items.Where(i => i.Text.StartsWith("Switch")).Select(i => i.Text));
+				Assert.Equal("Ctrl+Alt+2", items[1].ShortcutKeyDisplayString);
 
-			items[1].PerformClick();
-			Pump(() => desk.Text.Contains("monitor ACM 0042 18"));
-			Assert.Contains("device B35B keyboard 2 3", desk.Text);
+				items[1].PerformClick();
+				Pump(() => desk.Text.Contains("monitor ACM 0042 18"));
+				Assert.Contains("device B35B keyboard 2 3", desk.Text);
 
-			// Another app copies; "Send Windows Clipboard to Shared" takes it, and the tray's own listener holds it.
-			File.WriteAllText(desk.File + ".clipboard", "from another app");
-			items.Single(i => i.Text == "Send Windows Clipboard to Shared").PerformClick();
-			Pump(() => items.Any(i => i.Text == "Shared clipboard: 16 characters"));
-			Assert.Contains(items, i => i.Text == "Shared clipboard: 16 characters");
-			items.Single(i => i.Text == "Show Shared Clipboard…").PerformClick();
-			var window = Application.OpenForms.OfType<ClipboardForm>().Single();
-			Assert.Contains(All(window).OfType<TextBox>(), t => t.Text == "from another app");
-			window.Close();
+				// Desktop's shortcut, as Windows reports it: WM_HOTKEY with the id it was registered under.
+				var hotkeys = typeof(TrayContext).GetField("hotkeys", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(tray)!;
+				var press = Message.Create(((Control)hotkeys).Handle, 0x0312, (IntPtr)1, IntPtr.Zero);
+				typeof(HotkeyWindow).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(hotkeys, [press]);
+				Pump(() => desk.Text.Contains("monitor ACM 0042 17"));
+				Assert.Contains("device B35B keyboard 1 3", desk.Text);
 
-			var startup = items.Single(i => i.Text == "Start with Windows");
-			var was = Startup.Enabled;
-			startup.PerformClick();
-			Assert.Equal((!was, !was), (Startup.Enabled, startup.Checked));
-		}
-		finally { tray.ExitThread(); }
+				// Another app copies; "Send Windows Clipboard to Shared" takes it, and the tray's own listener holds it.
+				File.WriteAllText(desk.File + ".clipboard", "from another app");
+				items.Single(i => i.Text == "Send Windows Clipboard to Shared").PerformClick();
+				Pump(() => items.Any(i => i.Text == "Shared clipboard: 16 characters"));
+				Assert.Contains(items, i => i.Text == "Shared clipboard: 16 characters");
+				items.Single(i => i.Text == "Show Shared Clipboard…").PerformClick();
+				var window = Application.OpenForms.OfType<ClipboardForm>().Single();
+				Assert.Contains(All(window).OfType<TextBox>(), t => t.Text == "from another app");
+				window.Close();
+
+				var startup = items.Single(i => i.Text == "Start with Windows");
+				var was = Startup.Enabled;
+				startup.PerformClick();
+				Assert.Equal((!was, !was), (Startup.Enabled, startup.Checked));
+			}
+			finally { tray.ExitThread(); }
+		});
 	}
 }
