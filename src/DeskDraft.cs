@@ -112,7 +112,8 @@ internal sealed class DeskDraft
 	private static List<Target> Copy(List<Target> targets) => targets.Select(t => new Target
 		{ Name = t.Name, Hotkey = t.Hotkey, Positions = new Dictionary<string, int>(t.Positions) }).ToList();
 
-	private string Label(DeskDevice device, int value) =>
+	/// <summary>The name of a position: the choice's own, else "Input N" or "Channel N".</summary>
+	public string Label(DeskDevice device, int value) =>
 		ChoicesFor(device).FirstOrDefault(c => c.Value == value).Label ?? (device.IsMonitor ? $"Input {value}" : $"Channel {value}");
 
 	private List<(string, int)> Moves(Target target) =>
@@ -198,7 +199,7 @@ internal static class Choice
 		foreach (var (value, label) in choices) box.Items.Add(new Item(value, label));
 		// A position saved earlier stays choosable even when the device no longer lists it.
 		if (target.Positions.TryGetValue(device.Id, out var position) && choices.All(c => c.Value != position))
-			box.Items.Add(new Item(position, device.IsMonitor ? $"Input {position}" : $"Channel {position}"));
+			box.Items.Add(new Item(position, draft.Label(device, position)));
 		box.SelectedItem = box.Items.Cast<Item>().First(i => i.Value == (target.Positions.TryGetValue(device.Id, out var p) ? p : null));
 	}
 
