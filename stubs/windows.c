@@ -2,7 +2,8 @@
  * Stand-in for the Windows functions that SwitchDesk calls (user32, dxva2, kernel32, BCrypt),
  * so that the program runs under Mono on Linux. It is not Windows: monitors are lines of a
  * plain desk file (SWITCHDESK_DESK), an input that the program sets is written back there, and
- * the clipboard's text is a file (SWITCHDESK_CLIPBOARD, else the desk file's name + ".clipboard").
+ * the clipboard's text is a file (SWITCHDESK_CLIPBOARD, else the desk file's name + ".clipboard"),
+ * and keys sent go to a stand-in for the focused app (the desk file's ".selection" and ".pasted").
  * AES-GCM hands on to OpenSSL's libcrypto. Built as libuser32.so, libdxva2.so and libBCrypt.so,
  * and put in LD_PRELOAD for kernel32, which Mono looks up in the process itself.
  *
@@ -236,12 +237,17 @@ static int clipboard_open;
 static uint32_t own_writes;
 static HANDLE last_read;
 
+static void beside_desk(char *path, size_t room, const char *suffix)
+{
+    snprintf(path, room, "%s%s", desk_path() ? desk_path() : "/tmp/switchdesk", suffix);
+}
+
 static const char *clipboard_path(void)
 {
     static char path[4096];
     const char *set = getenv("SWITCHDESK_CLIPBOARD");
     if (set) return set;
-    snprintf(path, sizeof path, "%s.clipboard", desk_path() ? desk_path() : "/tmp/switchdesk");
+    beside_desk(path, sizeof path, ".clipboard");
     return path;
 }
 
@@ -324,7 +330,45 @@ uint32_t RegisterClipboardFormatW(const WCHAR *name)
 /* ---- user32: keys ---- */
 
 int16_t GetAsyncKeyState(int key) { return 0; } /* no key is ever held down here */
-uint32_t SendInput(uint32_t count, void *inputs, int size) { return count; } /* no app has the focus to get them */
+
+/* Copies one file's bytes into another ("w") or onto its end ("a"); nothing when the first is missing. */
+static int copy_text(const char *from, const char *to, const char *mode)
+{
+    char buffer[4096];
+    size_t size;
+    FILE *in = fopen(from, "r"), *out;
+    if (!in) return 0;
+    out = fopen(to, mode);
+    while (out && (size = fread(buffer, 1, sizeof buffer, in)) > 0) fwrite(buffer, 1, size, out);
+    fclose(in);
+    if (out) fclose(out);
+    return out != NULL;
+}
+
+#define VK_CONTROL 0x11
+#define KEYEVENTF_KEYUP 0x0002
+/* INPUT as a keyboard event; the union (as large as MOUSEINPUT) is why the size given is the stride. */
+struct input { uint32_t type; struct { uint16_t key, scan; uint32_t flags, time; void *extra; } keyboard; };
+
+/* Stands in for the app with the focus: Ctrl+C copies the desk file's ".selection" file, if there
+ * is one, to the clipboard (a write, so the sequence number moves even within one clock tick);
+ * Ctrl+V appends the clipboard's text to its ".pasted" file. Other keys go nowhere. */
+uint32_t SendInput(uint32_t count, void *inputs, int size)
+{
+    static int control;
+    char selection[4096], pasted[4096];
+    beside_desk(selection, sizeof selection, ".selection");
+    beside_desk(pasted, sizeof pasted, ".pasted");
+    for (uint32_t i = 0; i < count; i++) {
+        const struct input *in = (const struct input *)((char *)inputs + (size_t)i * size);
+        int down = !(in->keyboard.flags & KEYEVENTF_KEYUP);
+        if (in->type != 1) continue;
+        if (in->keyboard.key == VK_CONTROL) control = down;
+        else if (control && down && in->keyboard.key == 'C' && copy_text(selection, clipboard_path(), "w")) own_writes++;
+        else if (control && down && in->keyboard.key == 'V') copy_text(clipboard_path(), pasted, "a");
+    }
+    return count;
+}
 
 #define MAX_HOTKEYS 64
 static struct { HANDLE window; int id; uint32_t modifiers, key; } hotkeys[MAX_HOTKEYS];

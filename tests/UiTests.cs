@@ -82,8 +82,8 @@ public sealed class UiTests
 		});
 	}
 
-	[Fact]
-	public void TrayMenuSwitchesAndSharesTheWindowsClipboard()
+	/// <summary>Runs a test on the tray, made as the program makes it, for two computers with the shared clipboard and its shortcuts set up.</summary>
+	private static void OnTray(Action<TestDesk, TrayContext> test)
 	{
 		TestDesk.OnUiThread(() =>
 		{
@@ -91,42 +91,81 @@ public sealed class UiTests
 			var config = TestDesk.TwoComputers();
 			config.PeerHost = "127.0.0.1";
 			config.Key = Convert.ToBase64String(new byte[32].Select((_, i) => (byte)i).ToArray());
+			config.CopyHotkey = "Ctrl+Alt+C";
+			config.PasteHotkey = "Ctrl+Alt+V";
 			config.Save();
 			var tray = new TrayContext();
-			try
-			{
-				var menu = (ContextMenuStrip)typeof(TrayContext).GetField("menu", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(tray)!;
-				var items = menu.Items.OfType<ToolStripMenuItem>().ToList();
-				Assert.Equal(["Switch to Desktop", "Switch to Laptop"], items.Where(i => i.Text.StartsWith("Switch")).Select(i => i.Text));
-				Assert.Equal("Ctrl+Alt+2", items[1].ShortcutKeyDisplayString);
-
-				items[1].PerformClick();
-				Pump(() => desk.Text.Contains("monitor ACM 0042 18"));
-				Assert.Contains("device B35B keyboard 2 3", desk.Text);
-
-				// Desktop's shortcut, as Windows reports it: WM_HOTKEY with the id it was registered under.
-				var hotkeys = typeof(TrayContext).GetField("hotkeys", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(tray)!;
-				var press = Message.Create(((Control)hotkeys).Handle, 0x0312, (IntPtr)1, IntPtr.Zero);
-				typeof(HotkeyWindow).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(hotkeys, [press]);
-				Pump(() => desk.Text.Contains("monitor ACM 0042 17"));
-				Assert.Contains("device B35B keyboard 1 3", desk.Text);
-
-				// Another app copies; "Send Windows Clipboard to Shared" takes it, and the tray's own listener holds it.
-				File.WriteAllText(desk.File + ".clipboard", "from another app");
-				items.Single(i => i.Text == "Send Windows Clipboard to Shared").PerformClick();
-				Pump(() => items.Any(i => i.Text == "Shared clipboard: 16 characters"));
-				Assert.Contains(items, i => i.Text == "Shared clipboard: 16 characters");
-				items.Single(i => i.Text == "Show Shared Clipboard…").PerformClick();
-				var window = Application.OpenForms.OfType<ClipboardForm>().Single();
-				Assert.Contains(All(window).OfType<TextBox>(), t => t.Text == "from another app");
-				window.Close();
-
-				var startup = items.Single(i => i.Text == "Start with Windows");
-				var was = Startup.Enabled;
-				startup.PerformClick();
-				Assert.Equal((!was, !was), (Startup.Enabled, startup.Checked));
-			}
+			try { test(desk, tray); }
 			finally { tray.ExitThread(); }
+		});
+	}
+
+	private static object Field(TrayContext tray, string name) => typeof(TrayContext).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(tray)!;
+
+	/// <summary>A shortcut, as Windows reports it: WM_HOTKEY with the id it was registered under.</summary>
+	private static void Press(TrayContext tray, int id)
+	{
+		var hotkeys = Field(tray, "hotkeys");
+		var press = Message.Create(((Control)hotkeys).Handle, 0x0312, (IntPtr)id, IntPtr.Zero);
+		typeof(HotkeyWindow).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(hotkeys, [press]);
+	}
+
+	[Fact]
+	public void TrayMenuSwitchesAndSharesTheWindowsClipboard()
+	{
+		OnTray((desk, tray) =>
+		{
+			var menu = (ContextMenuStrip)Field(tray, "menu");
+			var items = menu.Items.OfType<ToolStripMenuItem>().ToList();
+			Assert.Equal(["Switch to Desktop", "Switch to Laptop"], items.Where(i => i.Text.StartsWith("Switch")).Select(i => i.Text));
+			Assert.Equal("Ctrl+Alt+2", items[1].ShortcutKeyDisplayString);
+
+			items[1].PerformClick();
+			Pump(() => desk.Text.Contains("monitor ACM 0042 18"));
+			Assert.Contains("device B35B keyboard 2 3", desk.Text);
+
+			Press(tray, 1); // Desktop's shortcut
+			Pump(() => desk.Text.Contains("monitor ACM 0042 17"));
+			Assert.Contains("device B35B keyboard 1 3", desk.Text);
+
+			// Another app copies; "Send Windows Clipboard to Shared" takes it, and the tray's own listener holds it.
+			File.WriteAllText(desk.File + ".clipboard", "from another app");
+			items.Single(i => i.Text == "Send Windows Clipboard to Shared").PerformClick();
+			Pump(() => items.Any(i => i.Text == "Shared clipboard: 16 characters"));
+			Assert.Contains(items, i => i.Text == "Shared clipboard: 16 characters");
+			items.Single(i => i.Text == "Show Shared Clipboard…").PerformClick();
+			var window = Application.OpenForms.OfType<ClipboardForm>().Single();
+			Assert.Contains(All(window).OfType<TextBox>(), t => t.Text == "from another app");
+			window.Close();
+
+			var startup = items.Single(i => i.Text == "Start with Windows");
+			var was = Startup.Enabled;
+			startup.PerformClick();
+			Assert.Equal((!was, !was), (Startup.Enabled, startup.Checked));
+		});
+	}
+
+	[Fact]
+	public void CopyAndPasteShortcutsBorrowTheWindowsClipboard()
+	{
+		OnTray((desk, tray) =>
+		{
+			var clipboard = desk.File + ".clipboard";
+			File.WriteAllText(clipboard, "the user's own copy");
+			File.WriteAllText(desk.File + ".selection", "line one\nline two");
+			var slot = (SharedSlot)Field(tray, "slot");
+
+			// The copy shortcut: Ctrl+C to the app with the focus, and what it copied into the shared clipboard.
+			Press(tray, 0x1001);
+			Pump(() => !(bool)Field(tray, "clipBusy"));
+			Assert.Equal("line one\nline two", slot.Value.Text);
+			Assert.Equal("the user's own copy", File.ReadAllText(clipboard));
+
+			// The paste shortcut: the shared text on the Windows clipboard for a Ctrl+V, then the user's copy again.
+			Press(tray, 0x1002);
+			Pump(() => !(bool)Field(tray, "clipBusy"));
+			Assert.Equal("line one\r\nline two", File.ReadAllText(desk.File + ".pasted"));
+			Assert.Equal("the user's own copy", File.ReadAllText(clipboard));
 		});
 	}
 }
