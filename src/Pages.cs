@@ -229,6 +229,8 @@ internal sealed class ComputerGrid : Card {
   private readonly HotkeyCheck check;
   private readonly List<(Target Target, HotkeyBox Box)> rows = [];
   private readonly ToolTip tip = new();
+  // One font for every row's mark, since a rebuild disposes the labels but not their fonts.
+  private static readonly Font HereFont = new("Segoe MDL2 Assets", 10F);
 
   public ComputerGrid(DeskDraft draft, HotkeyCheck check) {
     this.draft = draft;
@@ -270,7 +272,7 @@ internal sealed class ComputerGrid : Card {
       TextBox name = new() { Text = target.Name, AccessibleName = "Computer name" };
       Field nameField = new(name, Ui.S(this, 104));
       name.TextChanged += (_, _) => { target.Name = name.Text; Edited?.Invoke(); };
-      Label here = new() { Font = new Font("Segoe MDL2 Assets", 10F), ForeColor = Theme.Accent,
+      Label here = new() { Font = HereFont, ForeColor = Theme.Accent,
         Size = new Size(Ui.S(this, 20), nameField.Height), TextAlign = ContentAlignment.MiddleCenter,
         Margin = new Padding(0), UseMnemonic = false };
       void ShowHere() {

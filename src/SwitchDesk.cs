@@ -342,7 +342,7 @@ internal sealed class TrayContext : ApplicationContext {
         try {
             // Fetching again first, so pasting picks up what the other
             // computer copied a moment ago.
-            if (!await peer.Fetch(TimeSpan.FromMilliseconds(500))) peer.Fetch(TimeSpan.FromSeconds(2));
+            if (!await peer.Fetch(TimeSpan.FromMilliseconds(500))) await peer.Fetch(TimeSpan.FromSeconds(2));
             string text = slot.Value.Text;
             // An empty slot pastes nothing, and the Windows clipboard is left untouched.
             if (text.Length == 0) return;
@@ -494,7 +494,7 @@ internal static class Program {
                 bool failed = result.Any(l => l.IsError);
                 if (!failed) Console.WriteLine("Switched to " + target.Name + ".");
                 return failed ? 1 : 0;
-            case "--clip-get":
+            case "--clip-get" when args.Length == 1:
             case "--clip-set" when args.Length == 2:
                 return RunClipCommand(config, args.Length == 2 ? args[1] : null);
         }
