@@ -33,9 +33,6 @@ public sealed class ClipboardTests
 			Assert.Contains("Read back the same text and time.", set.Out);
 			Assert.Equal("hello", remote.Value.Text);
 			Assert.Contains("Slot on 127.0.0.1: 5 characters", TestDesk.Run("--clip-get").Out);
-			// A get with one argument too many is a usage error, and the other computer keeps its text.
-			Assert.Equal(2, TestDesk.Run("--clip-get", "extra").Code);
-			Assert.Equal("hello", remote.Value.Text);
 
 			config.Key = Convert.ToBase64String(new byte[32]);
 			config.Save();

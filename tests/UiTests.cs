@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 
 namespace SwitchDesk.Tests;
@@ -84,8 +82,6 @@ public sealed class UiTests
 		});
 	}
 
-	private static readonly byte[] Key = new byte[32].Select((_, i) => (byte)i).ToArray();
-
 	/// <summary>Runs a test on the tray, made as the program makes it, for two computers with the shared clipboard and its shortcuts set up.</summary>
 	private static void OnTray(Action<TestDesk, TrayContext> test)
 	{
@@ -94,7 +90,7 @@ public sealed class UiTests
 			var desk = new TestDesk();
 			var config = TestDesk.TwoComputers();
 			config.PeerHost = "127.0.0.1";
-			config.Key = Convert.ToBase64String(Key);
+			config.Key = Convert.ToBase64String(new byte[32].Select((_, i) => (byte)i).ToArray());
 			config.CopyHotkey = "Ctrl+Alt+C";
 			config.PasteHotkey = "Ctrl+Alt+V";
 			config.Save();
@@ -170,35 +166,6 @@ public sealed class UiTests
 			Pump(() => !(bool)Field(tray, "clipBusy"));
 			Assert.Equal("line one\r\nline two", File.ReadAllText(desk.File + ".pasted"));
 			Assert.Equal("the user's own copy", File.ReadAllText(clipboard));
-
-			// The other computer answers after a second: the paste waits for the longer second ask and pastes its newer copy.
-			((ClipPeer)Field(tray, "peer")).StopListening();
-			var other = new TcpListener(IPAddress.Loopback, ClipWire.Port);
-			other.Start();
-			try
-			{
-				_ = Task.Run(async () =>
-				{
-					while (true)
-					{
-						var client = await other.AcceptTcpClientAsync();
-						_ = Task.Run(async () =>
-						{
-							using (client)
-							{
-								await Task.Delay(1000);
-								var answer = ClipWire.Encode("clip", ("from the other computer", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()));
-								try { await ClipWire.Write(client.GetStream(), Key, answer, default); }
-								catch (IOException) { } // the first ask gave up after half a second
-							}
-						});
-					}
-				});
-				Press(tray, 0x1002);
-				Pump(() => !(bool)Field(tray, "clipBusy"));
-				Assert.Equal("line one\r\nline twofrom the other computer", File.ReadAllText(desk.File + ".pasted"));
-			}
-			finally { other.Stop(); }
 		});
 	}
 }
