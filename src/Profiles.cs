@@ -157,7 +157,7 @@ internal static class Profiles
 		try
 		{
 			using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
-			http.DefaultRequestHeaders.UserAgent.ParseAdd("SwitchDesk/1.2");
+			http.DefaultRequestHeaders.UserAgent.ParseAdd("SwitchDesk/" + App.Version);
 
 			var index = await http.GetFromJsonAsync<ProfileIndex>(RawBase + "index.json", Json, ct)
 				?? throw new InvalidOperationException("empty index");

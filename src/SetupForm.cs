@@ -330,9 +330,9 @@ internal sealed class SetupForm : Form
                 continue;
             }
 
-            // 49 is the key code of the digit 1, so the third computer (i = 2) is offered
+            // The digit keys follow each other from D1, so the third computer (i = 2) is offered
             // Ctrl+Alt+3.
-            Keys keys = Keys.Control | Keys.Alt | (Keys)(49 + i);
+            Keys keys = Keys.Control | Keys.Alt | (Keys.D1 + i);
             // The key is given only if no computer in the draft uses it and the hotkey window
             // reports it free.
             if (draft.Targets.All(t => Hotkey.Parse(t.Hotkey) != keys) && hotkeys.IsFree(keys))

@@ -237,8 +237,8 @@ internal sealed class TrayContext : ApplicationContext {
         peer.Configure(config.PeerHost, ClipWire.ParseKey(config.Key));
         string listenError = peer.Listen();
         if (listenError != null) {
-            Config.Log($"Shared clipboard: cannot listen on port {53127}: {listenError}");
-            Warn($"Shared clipboard cannot listen on port {53127}: {listenError}");
+            Config.Log($"Shared clipboard: cannot listen on port {ClipWire.Port}: {listenError}");
+            Warn($"Shared clipboard cannot listen on port {ClipWire.Port}: {listenError}");
         }
         // The fetch is not awaited. Its result arrives through the slot's Changed event and
         // updates the status line.
@@ -423,7 +423,7 @@ internal static class Program {
         Config config = Config.Load();
         switch (args[0]) {
             case "--version":
-                Console.WriteLine("SwitchDesk 1.2");
+                Console.WriteLine("SwitchDesk " + App.Version);
                 return 0;
             case "--list":
                 Console.WriteLine(config.DescribeTargets());
