@@ -80,10 +80,10 @@ internal static class ClipWire
     {
         try
         {
-            byte[]? key = Convert.FromBase64String(base64?.Trim() ?? "");
+            byte[] key = Convert.FromBase64String(base64?.Trim() ?? "");
             // Only 32-byte keys are accepted, the AES-256 key size; blank or null input decodes to
             // zero bytes and gives null.
-            return key is not null && key.Length == 32 ? key : null;
+            return key.Length == 32 ? key : null;
         }
         catch (FormatException)
         {
@@ -94,8 +94,7 @@ internal static class ClipWire
     public static byte[] Encode(string type, (string Text, long Time)? slot = null)
     {
         using MemoryStream output = new();
-        JavaScriptEncoder escaper = JavaScriptEncoder.UnsafeRelaxedJsonEscaping;
-        using (Utf8JsonWriter json = new(output, new() { Encoder = escaper }))
+        using (Utf8JsonWriter json = new(output, new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping }))
         {
             json.WriteStartObject();
             json.WriteString("type", type);

@@ -120,7 +120,7 @@ internal static class Detect
         Type = d.DeviceType ?? "",
         Transports = [d.Transport],
         ChangeHostFeatureIndex = d.ChangeHostIndexOrZero() is var index and > 0 ? index : null,
-        Channels = d.GetChannelOrNull() is var c ? c?.Count : null,
+        Channels = d.GetChannelOrNull()?.Count,
         Tested = new Tested { Windows = false, Macos = false },
     }, Profiles.Json);
 

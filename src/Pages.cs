@@ -29,7 +29,7 @@ internal sealed class ComputerEditor : TableLayoutPanel {
     list.ItemHeight = Ui.S(this, 46);
     list.BackColor = Theme.Card;
     list.DrawItem += DrawComputer;
-    list.SelectedIndexChanged += (_, _) => this.BuildDetail();
+    list.SelectedIndexChanged += (_, _) => BuildDetail();
     Button add = Ui.Button("Add a computer");
     add.Dock = DockStyle.Fill;
     // Passing the new computer selects it, so its details open ready to be filled in.

@@ -122,11 +122,10 @@ internal sealed class TrayContext : ApplicationContext {
             menu.Items.Add("Set up SwitchDesk…", null, (_, _) => EditShortcuts(true));
         }
         foreach (Target target in config.Targets) {
-            Target captured = target; // the lambda runs later, after the loop moves on
-            var item = new ToolStripMenuItem("Switch to " + captured.Name) {
-                ShortcutKeyDisplayString = captured.Hotkey,
+            var item = new ToolStripMenuItem("Switch to " + target.Name) {
+                ShortcutKeyDisplayString = target.Hotkey,
             };
-            item.Click += (_, _) => SwitchTo(captured, false);
+            item.Click += (_, _) => SwitchTo(target, false);
             menu.Items.Add(item);
         }
         menu.Items.Add(new ToolStripSeparator());
@@ -199,7 +198,7 @@ internal sealed class TrayContext : ApplicationContext {
                     hotkeys.UnregisterAll();
                     using (var run = new SetupForm(config, hotkeys)) {
                         run.ShowDialog();
-                        next = run.OpenSettings ? false : (bool?)null;
+                        next = run.OpenSettings ? false : null;
                     }
                     continue;
                 }
@@ -216,11 +215,11 @@ internal sealed class TrayContext : ApplicationContext {
                     }
                     // Reopen means the form closed itself to apply a change such as the theme. The
                     // loop shows it again on the same section.
-                    openSection = form.Reopen ? (int?)form.Section : null;
+                    openSection = form.Reopen ? form.Section : null;
                     if (form.Reopen) Theme.Apply(config.Theme);
                     // next picks the following window: true runs the wizard, false reopens
                     // settings, null ends the loop.
-                    next = form.Reopen ? false : form.RunSetup ? true : (bool?)null;
+                    next = form.Reopen ? false : form.RunSetup ? true : null;
                 }
             }
         } finally {
@@ -260,7 +259,7 @@ internal sealed class TrayContext : ApplicationContext {
     /// </summary>
     private (string, bool?) ClipState() => peer.Configured
         ? (peer.Reachable == false ? ("Unreachable", false) : peer.Reachable == true ? ("Connected", true) : ("Ready", true))
-        : ("Not set up", (bool?)null);
+        : ("Not set up", null);
 
     private void UpdateClipStatus() {
         // A length of 0 means the slot is empty.
