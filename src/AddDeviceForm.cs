@@ -18,16 +18,16 @@ internal sealed class AddDeviceForm : Form
         Padding = new Padding(16);
 
         var picker = new DevicePicker(draft, Ui.S(this, 566), taskbarOnly: true) { Dock = DockStyle.Fill };
-        var none = Ui.Text("", Ui.S(this, 566));
-        none.Dock = DockStyle.Top;
-        none.Padding = new Padding(0, 0, 0, 10);
+        var status = Ui.Text("", Ui.S(this, 566));
+        status.Dock = DockStyle.Top;
+        status.Padding = new Padding(0, 0, 0, 10);
 
         // Status text follows scan state: before the first scan it says searching, then reports
         // whether any rows were found.
         void Refresh()
         {
             picker.Rebuild();
-            none.Text = !draft.Scanned ? "Looking for devices…"
+            status.Text = !draft.Scanned ? "Looking for devices…"
                 : picker.Rows == 0 ? "Nothing new was found. Turn the device on, connect it to this computer, then scan again."
                 : "Tick the devices to add to this desk.";
         }
@@ -36,7 +36,7 @@ internal sealed class AddDeviceForm : Form
         again.Click += async (_, _) =>
         {
             // Disable the button so a second scan cannot start while one is running.
-            again.Enabled = false; none.Text = "Looking for devices…";
+            again.Enabled = false; status.Text = "Looking for devices…";
             await scan();
             // The dialog can be closed while the scan is awaited, so stop before touching disposed
             // controls.
@@ -54,7 +54,7 @@ internal sealed class AddDeviceForm : Form
         // Docked controls lay out in reverse of adding order, so the buttons and status line claim
         // their edges before the picker fills the rest.
         Controls.Add(picker);
-        Controls.Add(none);
+        Controls.Add(status);
         Controls.Add(buttons);
         AcceptButton = done;
         Refresh();

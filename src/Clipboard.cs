@@ -130,21 +130,21 @@ internal static class ClipWire
     {
         text = "";
         time = 0;
-        if (!message.TryGetProperty("text", out JsonElement t) || t.ValueKind != JsonValueKind.String)
+        if (!message.TryGetProperty("text", out JsonElement textElement) || textElement.ValueKind != JsonValueKind.String)
         {
             return false;
         }
 
-        if (!message.TryGetProperty("time", out JsonElement t2) || t2.ValueKind != JsonValueKind.Number)
+        if (!message.TryGetProperty("time", out JsonElement timeElement) || timeElement.ValueKind != JsonValueKind.Number)
         {
             return false;
         }
 
         // A time sent as a fraction or an exponent is read as a double and truncated; NaN and
         // anything beyond about ±9e18 is rejected because it would overflow long.
-        if (!t2.TryGetInt64(out time))
+        if (!timeElement.TryGetInt64(out time))
         {
-            double ms = t2.GetDouble();
+            double ms = timeElement.GetDouble();
             if (double.IsNaN(ms) || Math.Abs(ms) > 9e18)
             {
                 return false;
@@ -153,7 +153,7 @@ internal static class ClipWire
             time = (long)ms;
         }
 
-        text = t.GetString()!;
+        text = textElement.GetString()!;
         return true;
     }
 

@@ -38,23 +38,23 @@ internal static class Desk
                     foreach (var monitor in monitors)
                     {
                         var profile = config.ProfileFor(monitor);
-                        var sees = profile?.Inputs is { Count: > 0 }
+                        var inputs = profile?.Inputs is { Count: > 0 }
                             ? profile.Inputs.Select(i => i.Value).ToList()
                             : MonitorControl.ReadCapabilities(monitor.Handle) is { } caps
                                 ? MonitorControl.InputsFromCapabilities(caps)
                                 : new List<int>();
 
                         // Trust the profile over the capabilities string, then fall back to a handful of usual inputs.
-                        if (sees.Count == 0) sees = UsualInputs.ToList();
+                        if (inputs.Count == 0) inputs = UsualInputs.ToList();
 
                         found.Add(new Found(
                             "monitor",
                             monitor.Manufacturer.Length > 0 && monitor.Product.Length > 0 ? $"{monitor.Manufacturer}-{monitor.Product}" : monitor.Label,
                             monitor.Label,
                             "monitor",
-                            "Monitor · " + Count(sees.Count, "input"),
+                            "Monitor · " + Count(inputs.Count, "input"),
                             MonitorControl.ReadInput(monitor.Handle),
-                            sees.Select(v => (v, InputLabel(v, profile))).ToList(),
+                            inputs.Select(v => (v, InputLabel(v, profile))).ToList(),
                             monitor.Profile is not null));
                     }
                 }

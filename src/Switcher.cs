@@ -14,7 +14,7 @@ internal static class Switcher
 		// requests to the same devices.
 		using (Desk.Gate.EnterScope())
 		{
-			var results = new List<(string Text, bool Failed)>();
+			var results = new List<(string Text, bool IsError)>();
 
 			// Only devices with a recorded position for this target are switched.
 			var mappedDevices = config.Devices.Where(d => !d.IsMonitor && target.Positions.ContainsKey(d.Id)).ToList();
@@ -133,7 +133,7 @@ internal static class Switcher
 			}
 
 			Config.Log($"Switch to {target.Name} ({from})" +
-				string.Concat(results.Select(l => $"{Environment.NewLine}    {(l.Failed ? "error" : "ok")}: {l.Text}")));
+				string.Concat(results.Select(l => $"{Environment.NewLine}    {(l.IsError ? "error" : "ok")}: {l.Text}")));
 			return results;
 		}
 	}
